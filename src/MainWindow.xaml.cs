@@ -263,7 +263,7 @@ namespace norvaTro
                 // Hub presence comes from the USB tree but its error state from Win32_PnPEntity.
                 // Only the first matching entity is checked, and not finding one leaves the status
                 // at 0.
-                index = listWin32PnPEntity.FindIndex(x => x.PNPDeviceID.Contains("VID_174C") && x.PNPDeviceID.Contains("PID_3074#5"));
+                index = listWin32PnPEntity.FindIndex(x => x.PNPDeviceID.Contains("VID_174C") && x.PNPDeviceID.Contains(@"PID_3074\5"));
                 if (index == -1) { LogToFile.WriteLine(@"listWin32PnPEntity can't find VID_174C PID_3074#5."); }
                 else if (listWin32PnPEntity[index].ConfigManagerErrorCode != 0 && regKey != null)
                 {
@@ -293,7 +293,7 @@ namespace norvaTro
                     dockingStatus[1] = "0";
                 }
 
-                index = listWin32PnPEntity.FindIndex(x => x.PNPDeviceID.Contains("VID_174C") && x.PNPDeviceID.Contains("PID_3074#6"));
+                index = listWin32PnPEntity.FindIndex(x => x.PNPDeviceID.Contains("VID_174C") && x.PNPDeviceID.Contains(@"PID_3074\6"));
                 if (index == -1) { LogToFile.WriteLine(@"listWin32PnPEntity can't find VID_174C PID_3074#6."); }
                 else if (listWin32PnPEntity[index].ConfigManagerErrorCode != 0 && regKey != null)
                 {
@@ -322,7 +322,7 @@ namespace norvaTro
                     regKey.SetValue("GChildHub", 0, RegistryValueKind.DWord);
                     dockingStatus[2] = "0";
                 }
-                index = listWin32PnPEntity.FindIndex(x => x.PNPDeviceID.Contains("VID_174C") && x.PNPDeviceID.Contains("PID_3074#7"));
+                index = listWin32PnPEntity.FindIndex(x => x.PNPDeviceID.Contains("VID_174C") && x.PNPDeviceID.Contains(@"PID_3074\7"));
                 if (index == -1) { LogToFile.WriteLine(@"listWin32PnPEntity can't find VID_174C PID_3074#7."); }
                 else if (listWin32PnPEntity[index].ConfigManagerErrorCode != 0 && regKey != null)
                 {
