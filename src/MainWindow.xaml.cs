@@ -192,6 +192,7 @@ namespace norvaTro
             {
                 regKey.SetValue("HWReset", 1, RegistryValueKind.DWord);
             }
+            regKey.Close();
 
             LogToFile.WriteLine("End of HWRest().");
         }
@@ -477,6 +478,7 @@ namespace norvaTro
             {
                 LogToFile.WriteLine("Total array: " + result);
                 regKey.SetValue("Total", result, RegistryValueKind.String);
+                regKey.Close();
             }
             LogToFile.WriteLine("End of ChkDev().");
         }
