@@ -67,7 +67,7 @@ namespace norvaTro
                 WriteLine(e.Message);
             }
 
-            SetLineCountRegistry();
+            CreateLogFileIfMissing();
 
             try
             {
@@ -96,7 +96,7 @@ namespace norvaTro
             catch { }
         }
 
-        private void SetLineCountRegistry()
+        private void CreateLogFileIfMissing()
         {
             try
             {
